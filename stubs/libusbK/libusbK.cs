@@ -10,9 +10,9 @@ using System.Threading;
 namespace libusbK
 {
     public enum KLST_FLAG { NONE }
-    public enum KLST_SYNC_FLAG { NONE, ADDED, REMOVED }
+    public enum KLST_SYNC_FLAG { ADDED, REMOVED }
     [Flags]
-    public enum KSTM_FLAG : uint { NONE = 0, USE_TIMEOUT = 0x80000000 }
+    public enum KSTM_FLAG : uint { USE_TIMEOUT = 0x80000000 }
 
     public struct KLST_PATTERN_MATCH { public string DeviceID; }
     public struct KHOT_PARAMS { public KLST_PATTERN_MATCH PatternMatch; public KHOT_PLUG_CB OnHotPlug; }
