@@ -140,7 +140,7 @@ namespace JalmeVo.Code
                     WINUSB_PIPE_INFORMATION outPipeInfo = new WINUSB_PIPE_INFORMATION();
                     // Bit 7 set marks an IN endpoint, so 0x81 is IN endpoint 1. The OUT search
                     // below asks for endpoint 0x02.
-                    if (this.FindPipeAndInterface(this.mDevice, out inDescriptor, out inPipeInfo, -1, (int)(0x80 | 0x01)))
+                    if (this.FindPipeAndInterface(this.mDevice, out inDescriptor, out inPipeInfo, -1, 0x80 | 0x01))
                     {
                         // The alternate setting that owns the IN pipe is made active before its
                         // stream is opened on the handle.
@@ -414,7 +414,7 @@ namespace JalmeVo.Code
                 ret = this.mInEpData.Read(pData, 0, IN_DATA_MAX, out dataSize);
                 if (ret)
                 {
-                    data = new byte[(int)dataSize];
+                    data = new byte[dataSize];
                     Buffer.BlockCopy(dataBuffer, 0, data, 0, (int)dataSize);
                 }
             }
