@@ -10,7 +10,7 @@ using NUnit.Framework;
 
 namespace JalmeVo.Tests
 {
-    /// <summary>The jobs of shared/PLAN.md, through AdUSBDriver and MainForm on the libusbK stand-in.</summary>
+    /// <summary>Opening, plugging, sending, receiving, pausing and releasing, through AdUSBDriver and MainForm on the libusbK stand-in.</summary>
     [TestFixture, Apartment(ApartmentState.STA)]
     public class JobTests
     {
