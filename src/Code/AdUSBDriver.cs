@@ -165,13 +165,16 @@ namespace JalmeVo.Code
                         if (this.mOutEpData != null)
                         {
                             this.mOutEpData.Free();
+                            this.mOutEpData = null;
                         }
 
                         if (this.mInEpData != null)
                         {
                             this.mInEpData.Free();
+                            this.mInEpData = null;
                         }
                         this.mDevice.Free();
+                        this.mDevice = null;
                     }
                     else
                     {
