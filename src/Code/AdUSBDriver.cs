@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using libusbK;
 using log4net;
 using System.Reflection;
+using System.Threading;
 
 namespace JalmeVo.Code
 {
@@ -30,6 +31,8 @@ namespace JalmeVo.Code
 
         private bool disposedValue;
         private bool isReady = false;
+        // Held by DeviceChange and by each call that uses the streams, so none is freed while in use.
+        private readonly object handleLock = new object();
 
         private ushort mVid = 0;
         private ushort mPid = 0;
@@ -104,8 +107,10 @@ namespace JalmeVo.Code
         {
             log.Info("Device change");
             // Cleared first, so Read, Write and StartTransfer refuse to run while the handles are
-            // torn down and rebuilt.
+            // torn down and rebuilt. A call that has already passed that check finishes under
+            // handleLock before anything is freed.
             this.isReady = false;
+            Monitor.Enter(this.handleLock);
             try
             {
                 if (this.mOutEpData != null)
@@ -210,6 +215,10 @@ namespace JalmeVo.Code
             catch(Exception ex)
             {
                 log.Error(ex.Message, ex);
+            }
+            finally
+            {
+                Monitor.Exit(this.handleLock);
             }
         }
 
@@ -334,7 +343,10 @@ namespace JalmeVo.Code
             try
             {
                 uint transferred = 0;
-                ret = this.mOutEpData.Write(pData, 0, dataSize, out transferred);
+                lock (this.handleLock)
+                {
+                    ret = this.isReady && this.mOutEpData.Write(pData, 0, dataSize, out transferred);
+                }
             }
             catch (Exception ex)
             {
@@ -358,7 +370,10 @@ namespace JalmeVo.Code
 
             try
             {
-                ret = this.mInEpData.Start() && this.mOutEpData.Start();
+                lock (this.handleLock)
+                {
+                    ret = this.isReady && this.mInEpData.Start() && this.mOutEpData.Start();
+                }
             }
             catch (Exception ex)
             {
@@ -382,7 +397,10 @@ namespace JalmeVo.Code
 
             try
             {
-                ret = this.mInEpData.Stop(250) && this.mOutEpData.Stop(250);
+                lock (this.handleLock)
+                {
+                    ret = !this.isReady || (this.mInEpData.Stop(250) && this.mOutEpData.Stop(250));
+                }
             }
             catch (Exception ex)
             {
@@ -414,7 +432,10 @@ namespace JalmeVo.Code
 
             try
             {
-                ret = this.mInEpData.Read(pData, 0, IN_DATA_MAX, out dataSize);
+                lock (this.handleLock)
+                {
+                    ret = this.isReady && this.mInEpData.Read(pData, 0, IN_DATA_MAX, out dataSize);
+                }
                 if (ret)
                 {
                     data = new byte[dataSize];
